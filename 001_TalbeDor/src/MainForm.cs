@@ -1151,8 +1151,8 @@ namespace TalbeDor
                 string root = Path.GetFullPath(_config.LauncherPath);
                 string target = Path.GetFullPath(path);
 
-                if (!root.EndsWith("\\"))
-                    root += "\\";
+                if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    root += Path.DirectorySeparatorChar;
 
                 if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                     return;
@@ -1168,8 +1168,8 @@ namespace TalbeDor
         private bool IsPathInsideFolder(string folder, string path)
         {
             string root = Path.GetFullPath(folder);
-            if (!root.EndsWith("\\"))
-                root += "\\";
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root += Path.DirectorySeparatorChar;
 
             string target = Path.GetFullPath(path);
             return target.StartsWith(root, StringComparison.OrdinalIgnoreCase);

@@ -87,9 +87,9 @@ namespace TalbeDor
 
             // Without the trailing separator, a sibling such as "Launcher\_SelfUpdateX" would pass
             // the prefix test.
-            if (!fullAllowed.EndsWith("\\"))
+            if (!fullAllowed.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                fullAllowed += "\\";
+                fullAllowed += Path.DirectorySeparatorChar;
             }
 
             if (!fullRequest.StartsWith(fullAllowed, StringComparison.OrdinalIgnoreCase))
@@ -248,9 +248,9 @@ namespace TalbeDor
 
             // Same trailing-separator rule as the request check: it keeps "C:\GameX\..." from
             // counting as inside "C:\Game".
-            if (!full.EndsWith("\\"))
+            if (!full.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                full += "\\";
+                full += Path.DirectorySeparatorChar;
             }
 
             if (!combined.StartsWith(full, StringComparison.OrdinalIgnoreCase))
@@ -265,16 +265,16 @@ namespace TalbeDor
         {
             // MakeRelativeUri treats a base without a trailing slash as a file and drops its last
             // segment. The relative result would then start with the stage folder's own name.
-            if (!basePath.EndsWith("\\"))
+            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                basePath += "\\";
+                basePath += Path.DirectorySeparatorChar;
             }
 
             Uri baseUri = new Uri(basePath);
             Uri fileUri = new Uri(fullPath);
             // Unescaping turns "%20" and similar escapes back into real characters, so the
             // allow-list and SafeCombine see actual names.
-            return Uri.UnescapeDataString(baseUri.MakeRelativeUri(fileUri).ToString()).Replace('/', '\\');
+            return Uri.UnescapeDataString(baseUri.MakeRelativeUri(fileUri).ToString()).Replace('/', Path.DirectorySeparatorChar);
         }
 
         private static void TryDeleteDirectory(string path)
