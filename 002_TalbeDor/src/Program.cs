@@ -118,7 +118,13 @@ namespace TalbeDor
                 // that as "done waiting".
                 Process parent = Process.GetProcessById(parentPid);
                 // This waits at most 30 s, then continues even if the parent is still running.
-                parent.WaitForExit(30000);
+                // HasExited is polled: under Mono, WaitForExit returns at once for a process that
+                // is not a child of this one.
+                Stopwatch waited = Stopwatch.StartNew();
+                while (!parent.HasExited && waited.ElapsedMilliseconds < 30000)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
             }
             catch
             {
