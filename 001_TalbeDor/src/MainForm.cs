@@ -629,6 +629,12 @@ namespace TalbeDor
 
         private void SetProgressPanelExpanded(bool expanded)
         {
+            if (this.InvokeRequired)
+            {
+                InvokeIfRequired(delegate () { SetProgressPanelExpanded(expanded); });
+                return;
+            }
+
             _progressExpanded = expanded;
             if (pnlProgress == null)
                 return;
