@@ -750,8 +750,13 @@ namespace TalbeDor
         {
             if (e.Button == MouseButtons.Left && this.PointToClient(Cursor.Position).Y <= 72)
             {
-                ReleaseCapture();
-                SendMessage(this.Handle, WM_NCLBUTTONDOWN, HTCAPTION, 0);
+                // user32.dll no existe fuera de Windows (Mono): sin arrastre, pero sin cerrar el launcher.
+                try
+                {
+                    ReleaseCapture();
+                    SendMessage(this.Handle, WM_NCLBUTTONDOWN, HTCAPTION, 0);
+                }
+                catch { }
             }
         }
 
