@@ -15,7 +15,7 @@ namespace TalbeDor
 
         public UpdatePackageApplier(string rootPath, LauncherConfig config)
         {
-            _rootPath = Path.GetFullPath(rootPath);
+            _rootPath = rootPath;
             _config = config;
         }
 
@@ -26,7 +26,7 @@ namespace TalbeDor
                 Directory.Delete(temp, true);
             Directory.CreateDirectory(temp);
 
-            string root = _rootPath;
+            string root = Path.GetFullPath(_rootPath);
             if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 root += Path.DirectorySeparatorChar;
 
