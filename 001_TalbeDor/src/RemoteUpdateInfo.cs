@@ -52,7 +52,7 @@ namespace TalbeDor
         /// <summary>
         /// Compara versiones como numeros separados por puntos: "1.10" es mas nueva que "1.9".
         /// </summary>
-        public static int CompareVersions(string a, string b)
+        private static int CompareVersions(string a, string b)
         {
             string[] pa = (a ?? "").Trim().Split('.');
             string[] pb = (b ?? "").Trim().Split('.');
