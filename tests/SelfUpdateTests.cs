@@ -1,6 +1,9 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace TalbeDor.Tests
@@ -46,13 +49,19 @@ namespace TalbeDor.Tests
         [Theory]
         [InlineData("edited", "Token interno invalido")]
         [InlineData("Data/evil.txt", "Archivo no permitido en self-update")]
+        [InlineData("signed with the text once shipped as the key", "Token interno invalido")]
         public void HelperRefusesAnEditedRequestOrAFileOutsideTheAllowList(string fault, string expected)
         {
             string root = NewClient();
             string stage = Path.Combine(root, "Launcher", "_SelfUpdate", "Stage");
-            TestUtil.WriteText(Path.Combine(stage, fault == "edited" ? "LauncherSolvorio.exe" : fault), "new");
+            TestUtil.WriteText(Path.Combine(stage, fault == "Data/evil.txt" ? fault : "LauncherSolvorio.exe"), "new");
             SelfUpdateRequest request = new SelfUpdateRequest { RootPath = root, StagePath = stage, LauncherExe = Path.Combine(root, "LauncherSolvorio.exe"), PackageVersion = "9", ParentPid = 0, CreatedUtc = "2026-01-01" };
             request.Sign();
+            if (fault.StartsWith("signed"))
+            {
+                using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes("YOUR_INTERNAL_SECRET_HERE")))
+                    request.Token = BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(request.ToPayload()))).Replace("-", "").ToLowerInvariant();
+            }
             string requestPath = Path.Combine(root, "Launcher", "_SelfUpdate", "request.ini");
             request.Save(requestPath);
             if (fault == "edited")

@@ -425,11 +425,27 @@ namespace TalbeDor
 
     public static class LauncherAuth
     {
-        private const string InternalSecret = "YOUR_INTERNAL_SECRET_HERE";
+        // The key is made at random on first use and kept in the user's profile, so no key ships
+        // in the binary. The launcher signs and this helper verifies as the same user.
+        private static byte[] InternalSecret()
+        {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyviTix26", "launcher.key");
+            if (!File.Exists(path))
+            {
+                byte[] secret = new byte[32];
+                using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                {
+                    rng.GetBytes(secret);
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllBytes(path, secret);
+            }
+            return File.ReadAllBytes(path);
+        }
 
         public static string CreateToken(string payload)
         {
-            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(InternalSecret)))
+            using (HMACSHA256 hmac = new HMACSHA256(InternalSecret()))
             {
                 byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(payload ?? ""));
                 // This gives a 64-character lowercase hex string from the 32-byte HMAC.
