@@ -124,7 +124,7 @@ namespace TalbeDor
 
             await RecoverLauncherFilesAsync();
             LoadVisualAssets();
-            NormalizeSecurityConfigFromHost();
+            await Task.Factory.StartNew(delegate () { NormalizeSecurityConfigFromHost(); });
             Log("AllowedTopLevel normalizado: " + _config.AllowedTopLevel);
             Log("AllowedRootFiles normalizado: " + _config.AllowedRootFiles);
             Log("ProtectedPaths normalizado: " + _config.ProtectedPaths);
@@ -997,11 +997,12 @@ namespace TalbeDor
 
         private Task<bool> RunUpdateAsync()
         {
+            // Se marca en el hilo de UI, antes de que arranque la tarea, para que un segundo clic no inicie otra.
+            _updating = true;
             return Task<bool>.Factory.StartNew(delegate ()
             {
                 try
                 {
-                    _updating = true;
                     StopBlink();
                     SetButtons(false);
                     SetButtonText("DESCARGANDO");
@@ -1334,6 +1335,7 @@ namespace TalbeDor
                             return true;
                     }
                     catch { }
+                    finally { p.Dispose(); }
                 }
             }
             catch { }
