@@ -52,7 +52,7 @@ namespace TalbeDor
         private Button btnDiscord;
         private Button btnRanking;
         private Button btnShop;
-        private Button btnSettings;
+        private Button btnLog;
         private Button btnMinimize;
         private Button btnClose;
 
@@ -242,9 +242,9 @@ namespace TalbeDor
 
         private void BuildTopButtons()
         {
-            btnSettings = CreateTopButton("⚙", 846, 4, 31, 27);
-            btnSettings.Click += delegate { ToggleLog(); };
-            this.Controls.Add(btnSettings);
+            btnLog = CreateTopButton("⚙", 846, 4, 31, 27);
+            btnLog.Click += delegate { ToggleLog(); };
+            this.Controls.Add(btnLog);
 
             btnMinimize = CreateTopButton("_", 883, 4, 31, 27);
             btnMinimize.Click += delegate { this.WindowState = FormWindowState.Minimized; };
@@ -1583,13 +1583,13 @@ namespace TalbeDor
                 Log("Descargando security_policy.ini desde: " + securityUrl);
                 DownloadFile(securityUrl, tempFile);
 
-                string host1 = ReadIniValueLocal(tempFile, "Security", "AllowedTopLevel", "");
-                string host2 = ReadIniValueLocal(tempFile, "Security", "AllowedRootFiles", "");
-                string host3 = ReadIniValueLocal(tempFile, "Security", "ProtectedPaths", "");
+                string hostAllowedTopLevel = ReadIniValueLocal(tempFile, "Security", "AllowedTopLevel", "");
+                string hostAllowedRootFiles = ReadIniValueLocal(tempFile, "Security", "AllowedRootFiles", "");
+                string hostProtectedPaths = ReadIniValueLocal(tempFile, "Security", "ProtectedPaths", "");
 
-                changed = changed | MergeCsvValues(ref _config.AllowedTopLevel, host1);
-                changed = changed | MergeCsvValues(ref _config.AllowedRootFiles, host2);
-                changed = changed | MergeCsvValues(ref _config.ProtectedPaths, host3);
+                changed = changed | MergeCsvValues(ref _config.AllowedTopLevel, hostAllowedTopLevel);
+                changed = changed | MergeCsvValues(ref _config.AllowedRootFiles, hostAllowedRootFiles);
+                changed = changed | MergeCsvValues(ref _config.ProtectedPaths, hostProtectedPaths);
 
                 if (changed)
                 {
