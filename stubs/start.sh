@@ -9,11 +9,11 @@ PORT=${PORT:-8765}
 CLIENT_DIR=${CLIENT_DIR:-/tmp/talbedor-client}
 HOST_DIR=${HOST_DIR:-/tmp/talbedor-host}
 
-dotnet build "$repo/001_TalbeDor/LauncherSolvorio.csproj" -c Release -nologo -v q
+dotnet build "$repo/LauncherSolvorio/LauncherSolvorio.csproj" -c Release -nologo -v q
 dotnet build "$repo/stubs/main/main.csproj" -c Release -nologo -v q
 
 mkdir -p "$CLIENT_DIR/Data" "$CLIENT_DIR/Launcher" "$HOST_DIR/launcher"
-cp "$repo"/001_TalbeDor/bin/Release/net48/Launcher*.exe* "$CLIENT_DIR/"
+cp "$repo"/LauncherSolvorio/bin/Release/net48/Launcher*.exe* "$CLIENT_DIR/"
 cp "$repo/stubs/main/bin/Release/net48/main.exe" "$CLIENT_DIR/"
 if [ ! -f "$CLIENT_DIR/Launcher/launcher_config.ini" ]; then
   printf '[Launcher]\nBaseUpdateUrl=http://127.0.0.1:%s/\n' "$PORT" > "$CLIENT_DIR/Launcher/launcher_config.ini"
