@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 
 namespace TalbeDor
@@ -15,9 +16,9 @@ namespace TalbeDor
             {
                 try
                 {
-                    string root = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), @"Software\CyviTix26");
-                    System.IO.Directory.CreateDirectory(root);
-                    System.IO.File.AppendAllText(System.IO.Path.Combine(root, "launcher_crash.log"), System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + e.ExceptionObject + System.Environment.NewLine);
+                    string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Software\CyviTix26");
+                    Directory.CreateDirectory(root);
+                    File.AppendAllText(Path.Combine(root, "launcher_crash.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + e.ExceptionObject + Environment.NewLine);
                 }
                 catch { }
             };
